@@ -226,7 +226,7 @@ namespace PritaNex
 
         /// Standard shader on Valheim, with a clone of an existing material as the
         /// fallback when the shader cannot be found.
-        internal static Material MakeMaterial(string name, Texture2D tex, float metallic, float gloss, Material fallbackBase)
+        internal static Material MakeMaterial(string name, Texture2D tex, float metallic, float smoothness, Material proto)
         {
             Material m = null;
             // Shader.Find returns null when the shader is not available, which sends control to
@@ -236,11 +236,11 @@ namespace PritaNex
             {
                 m = new Material(std);
                 if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", metallic);
-                if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", gloss);
+                if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", smoothness);
             }
-            else if (fallbackBase != null)
+            else if (proto != null)
             {
-                m = new Material(fallbackBase);
+                m = new Material(proto);
                 // The clone drops the base material's extra maps and resets its tint to white, so
                 // only the supplied texture shows.
                 foreach (var p in new[] { "_BumpMap", "_MetallicGlossMap", "_EmissionMap", "_OcclusionMap", "_DetailAlbedoMap", "_DetailNormalMap" })
