@@ -202,7 +202,7 @@ namespace PritaNex.Tests
             for (int i = 0; i < 300 && burst < 8f; i++) burst = System.Math.Max(burst, Step());
             Assert.InRange(burst, 8f, 9f);
             Assert.NotNull(w.Shredder.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == "lynx_shred_item"));
-            w.Execute("wait 5");
+            w.Execute("wait 7");
             Assert.InRange(Step(), 1f, 1.3f);
             w.Execute("altuse");
             w.Execute($"click {w.Buttons().Count - 2}");

@@ -99,7 +99,7 @@ namespace PritaNex.Tests
             {
                 var go = w.Place("piece_workbench", "ward", w.Chests["chest3"].transform.position + Vector3.right, creator);
                 var ward = go.AddComponent<PrivateArea>();
-                ward.m_radius = 3f;
+                ward.m_radius = 1.5f;
                 ward.SetEnabled(true);
                 return ward;
             }
