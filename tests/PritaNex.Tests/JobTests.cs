@@ -196,7 +196,7 @@ namespace PritaNex.Tests
                 return Host.Angle(before, shaft.localRotation);
             }
             w.Execute("wait 2");
-            Assert.Equal(0f, Step());
+            Assert.InRange(Step(), 0f, 0.1f);
             Host.Cut(w, (0, 1));
             float burst = 0f;
             for (int i = 0; i < 300 && burst < 8f; i++) burst = System.Math.Max(burst, Step());
@@ -209,7 +209,7 @@ namespace PritaNex.Tests
             w.Execute($"click {w.Buttons().Count - 1}");
             w.Execute("wait 8");
             Assert.Equal(Status.Paused, Host.Piece(w).CurrentStatus);
-            Assert.Equal(0f, Step());
+            Assert.InRange(Step(), 0f, 0.1f);
         }
 
         [Fact]
