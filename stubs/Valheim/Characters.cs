@@ -8,7 +8,6 @@ public class Character : MonoBehaviour
     public string m_name = "";
     private float m_health = 100f;
 
-    public float GetHealth() => m_health;
     public void SetHealth(float health) => m_health = health;
     public bool IsDead() => m_health <= 0f;
 }
@@ -38,9 +37,6 @@ public class Player : Humanoid
 
     // What the game would show on screen goes to the console.
     public void Message(MessageHud.MessageType type, string msg) => Console.Out.WriteLine("Message (" + type + "): " + msg);
-
-    public GameObject GetHoverObject() => m_hovering;
-    public Character GetHoverCreature() => m_hoveringCreature;
 
     private void Update()
     {

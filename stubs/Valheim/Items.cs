@@ -156,17 +156,6 @@ public class Inventory
         }
         return free;
     }
-
-    // Host: how many of this item (by shared name) the inventory holds.
-    public int CountItems(string name)
-    {
-        int n = 0;
-        foreach (ItemDrop.ItemData s in m_inventory)
-        {
-            if (s.m_shared.m_name == name) n += s.m_stack;
-        }
-        return n;
-    }
 }
 
 public class Recipe : ScriptableObject
@@ -176,7 +165,6 @@ public class Recipe : ScriptableObject
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
-    public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 

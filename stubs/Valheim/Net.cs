@@ -81,11 +81,6 @@ public class ZDO
     public void Set(int key, bool v) => Put(key, v);
     public void Set(int key, string v) => Put(key, v);
     public void Set(int key, long v) => Put(key, v);
-    public void Set(string name, int v) => Put(name.GetStableHashCode(), v);
-    public void Set(string name, float v) => Put(name.GetStableHashCode(), v);
-    public void Set(string name, bool v) => Put(name.GetStableHashCode(), v);
-    public void Set(string name, string v) => Put(name.GetStableHashCode(), v);
-    public void Set(string name, long v) => Put(name.GetStableHashCode(), v);
 
     public int GetInt(int key, int def = 0) => Get(key, def);
     public float GetFloat(int key, float def = 0f) => Get(key, def);
@@ -121,16 +116,13 @@ public class ZPackage
     public void Write(float v) => m_writer.Write(v);
     public void Write(bool v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v);
-    public void Write(long v) => m_writer.Write(v);
 
     public int ReadInt() => m_reader.ReadInt32();
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public long ReadLong() => m_reader.ReadInt64();
 
     public byte[] GetArray() => m_stream.ToArray();
-    public void SetPos(int pos) => m_stream.Position = pos;
 }
 
 // Ties a GameObject to its ZDO and carries RPCs between the views of that ZDO.
@@ -138,17 +130,13 @@ public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
 
-    // Host: set before Instantiate to give the next view an existing ZDO instead of a new one.
-    public static ZDO m_initZDO;
-
     private static readonly List<ZNetView> s_live = new List<ZNetView>();
     private ZDO m_zdo;
     private readonly Dictionary<int, Action<long, object>> m_functions = new Dictionary<int, Action<long, object>>();
 
     private void Awake()
     {
-        m_zdo = m_initZDO ?? new ZDO(ZDOMan.NewID(), ZDOMan.GetSessionID());
-        m_initZDO = null;
+        m_zdo = new ZDO(ZDOMan.NewID(), ZDOMan.GetSessionID());
         s_live.Add(this);
     }
 
