@@ -82,10 +82,6 @@ namespace BepInEx.Bootstrap
         public static GameObject ManagerObject { get; private set; }
         private static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
-        /// The plug-in classes of an assembly.
-        public static IEnumerable<Type> PluginTypes(Assembly asm) =>
-            asm.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null);
-
         /// Loads the given plug-in classes in order onto the one manager object.
         public static void LoadPlugins(IEnumerable<Type> pluginTypes)
         {

@@ -187,12 +187,6 @@ public struct Matrix4x4
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-        return MultiplyPoint3x4(p) / w;
-    }
-
     public Vector3 MultiplyVector(Vector3 v) => new Vector3(
         m00 * v.x + m01 * v.y + m02 * v.z,
         m10 * v.x + m11 * v.y + m12 * v.z,
@@ -268,7 +262,6 @@ public static class Mathf
 {
     public const float PI = (float)Math.PI;
     public const float Deg2Rad = PI / 180f;
-    public const float Rad2Deg = 180f / PI;
 
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;

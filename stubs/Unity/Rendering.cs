@@ -133,7 +133,6 @@ namespace UnityEngine
     {
         private LOD[] _lods = new LOD[0];
         public LOD[] GetLODs() => (LOD[])_lods.Clone();
-        public void SetLODs(LOD[] lods) => _lods = (LOD[])lods.Clone();
     }
 
     public sealed class Shader : Object
@@ -190,7 +189,6 @@ namespace UnityEngine
         public Color GetColor(string name) => _props.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
         public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
     }
 
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -218,21 +216,10 @@ namespace UnityEngine
 
         public TextureFormat format { get; }
 
-        public Color[] GetPixels() => (Color[])_px.Clone();
         public void SetPixels(Color[] colors)
         {
             if (colors.Length != _px.Length) throw new ArgumentException("SetPixels called with invalid number of pixels in the array");
             Array.Copy(colors, _px, _px.Length);
-        }
-        public Color GetPixel(int x, int y) => _px[Index(x, y)];
-        public void SetPixel(int x, int y, Color color) => _px[Index(x, y)] = color;
-
-        // Out-of-range coordinates repeat or clamp by wrapMode.
-        private int Index(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Repeat) { x = ((x % width) + width) % width; y = ((y % height) + height) % height; }
-            else { x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1); }
-            return y * width + x;
         }
 
         // Pixels live only on the CPU here; there is no GPU copy to upload.

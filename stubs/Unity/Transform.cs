@@ -92,7 +92,6 @@ public class Transform : Component, IEnumerable
     }
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
-    public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
 
     public Vector3 forward => rotation * Vector3.forward;
