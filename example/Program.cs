@@ -19,7 +19,14 @@ namespace PritaNex.Example
                 line = line.Trim();
                 if (line.Length == 0) continue;
                 Console.WriteLine("> " + line);
-                if (!world.Execute(line)) break;
+                try
+                {
+                    if (!world.Execute(line)) break;
+                }
+                catch (Exception ex) when (ex is FormatException || ex is IndexOutOfRangeException || ex is ArgumentException)
+                {
+                    Console.WriteLine("Can't run that line: " + ex.Message);
+                }
             }
             world.Quit();
         }

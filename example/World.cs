@@ -195,7 +195,7 @@ namespace PritaNex.Example
 
         private static readonly Dictionary<string, string> Translations = new Dictionary<string, string>
         {
-            { "piece_chest", "Chest" }, { "piece_workbench", "Workbench" }, { "piece_forge", "Forge" }, { "KEY_Use", "E" }, { "KEY_AltPlace", "Shift" }
+            { "piece_chest", "Chest" }, { "piece_workbench", "Workbench" }, { "piece_forge", "Forge" }, { "piece_container_open", "Open" }, { "KEY_Use", "E" }, { "KEY_AltPlace", "Shift" }
         };
 
         // ---------------- the world ----------------
