@@ -38,8 +38,7 @@ namespace PritaNex.Tests
             Assert.Equal("Ragnar", s.BonusBy);
             Assert.Equal(new[] { 0f, 0.1f, 0.2f, 0.3f, 0.4f }, s.Bonus());
             var pov = Chainloader.PluginInfos["pov.loot"].Instance;
-            string old = Host.Set(pov, "Salvage", "BonusChances", "0,0,1,0,0");
-            try
+            using (Host.Setting(pov, "Salvage", "BonusChances", "0,0,1,0,0"))
             {
                 Host.Cut(w, (0, 3));
                 Assert.Equal(new[] { 0f, 0f, 1f, 0f, 0f }, s.Bonus());
@@ -47,10 +46,6 @@ namespace PritaNex.Tests
                 w.Execute("wait 8");
                 Assert.Contains("Shredded Iron sword (q1, Swamp) from Chest", Host.Log);
                 Assert.Contains("-> Wood x1, Iron x20, LeatherScraps x1", Host.Log);
-            }
-            finally
-            {
-                Host.Set(pov, "Salvage", "BonusChances", old);
             }
         }
 

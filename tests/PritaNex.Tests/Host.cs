@@ -58,6 +58,21 @@ namespace PritaNex.Tests
             return old;
         }
 
+        /// Sets a string setting until the scope is disposed, then puts the old value back.
+        internal static IDisposable Setting(BaseUnityPlugin plugin, string section, string key, string value) =>
+            new Restore(plugin, section, key, Set(plugin, section, key, value));
+
+        private sealed class Restore : IDisposable
+        {
+            private readonly BaseUnityPlugin _plugin;
+            private readonly string _section, _key, _old;
+
+            internal Restore(BaseUnityPlugin plugin, string section, string key, string old) =>
+                (_plugin, _section, _key, _old) = (plugin, section, key, old);
+
+            public void Dispose() => Set(_plugin, _section, _key, _old);
+        }
+
         internal static int Count(Container c, string prefab) =>
             c.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 

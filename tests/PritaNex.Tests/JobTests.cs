@@ -128,17 +128,12 @@ namespace PritaNex.Tests
             w.Execute("pritanex_why");
             Assert.Contains("Bronze sword [SwordBronze] q1: Black Forest is above the Meadows cutoff | tier Black Forest", Host.Log);
             Assert.Contains("Iron sword [SwordIron] q1: Swamp is above the Meadows cutoff", Host.Log);
-            string old = Host.Set(Plugin.Instance, "Tiers", "BiomeOverrides", "Bronze=Meadows; SwordIron=Never");
-            try
+            using (Host.Setting(Plugin.Instance, "Tiers", "BiomeOverrides", "Bronze=Meadows; SwordIron=Never"))
             {
                 Host.Clear();
                 w.Execute("pritanex_why");
                 Assert.Contains("Bronze sword [SwordBronze] q1: WOULD SHRED | tier Meadows", Host.Log);
                 Assert.Contains("Iron sword [SwordIron] q1: BiomeOverrides says Never", Host.Log);
-            }
-            finally
-            {
-                Host.Set(Plugin.Instance, "Tiers", "BiomeOverrides", old);
             }
         }
 

@@ -45,17 +45,12 @@ namespace PritaNex.Tests
 
             Assert.Equal(1, Tiers.ItemTier("T_Stars", Recipe(Drop("T_Stars", 1), (wood, 2, 0), (Drop("StarDust"), 0, 1))));
 
-            string old = Host.Set(Plugin.Instance, "Tiers", "BiomeOverrides", "Iron=Plains, T_Never=Never, Bad=Row=1, Wood=Moon");
-            try
+            using (Host.Setting(Plugin.Instance, "Tiers", "BiomeOverrides", "Iron=Plains, T_Never=Never, Bad=Row=1, Wood=Moon"))
             {
                 Assert.Equal(5, Tiers.ItemTier("T_Plain", Recipe(Drop("T_Plain", 1), (wood, 2, 1), (iron, 5, 2))));
                 Assert.Equal(Tiers.Never, Tiers.ItemTier("T_Never", Recipe(Drop("T_Never", 1), (wood, 1, 0))));
                 Assert.Contains("BiomeOverrides: ignoring 'Bad=Row=1' (expected Name=Biome)", Host.Log);
                 Assert.Contains("BiomeOverrides: unknown biome 'Moon' for Wood", Host.Log);
-            }
-            finally
-            {
-                Host.Set(Plugin.Instance, "Tiers", "BiomeOverrides", old);
             }
         }
 
@@ -156,17 +151,12 @@ namespace PritaNex.Tests
             Assert.Contains("SKIPPED: open by a player", log);
             Assert.Contains("Bronze sword [SwordBronze] q1: Black Forest is above the Meadows cutoff", log);
             Assert.Contains("Leather tunic [ArmorLeatherChest] q1: Armour cutoff is Off", log);
-            Host.Set(Plugin.Instance, "Tiers", "BiomeOverrides", "SwordBronze=Meadows");
-            try
+            using (Host.Setting(Plugin.Instance, "Tiers", "BiomeOverrides", "SwordBronze=Meadows"))
             {
                 Host.Clear();
                 w.Execute("pritanex_why");
                 Assert.Contains("Bronze sword [SwordBronze] q1: its crafting/repair station isn't within range", Host.Log);
                 Assert.Contains("Flint knife [KnifeFlint] q1: WOULD SHRED", Host.Log);
-            }
-            finally
-            {
-                Host.Set(Plugin.Instance, "Tiers", "BiomeOverrides", "");
             }
         }
 
