@@ -185,8 +185,7 @@ namespace PritaNex.Example
             var drop = go.AddComponent<ItemDrop>();
             drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData
             {
-                m_name = "$item_" + name.ToLowerInvariant(), m_itemType = type, m_skillType = skill, m_maxStackSize = maxStack,
-                m_maxQuality = maxStack > 1 ? 1 : 4
+                m_name = "$item_" + name.ToLowerInvariant(), m_itemType = type, m_skillType = skill, m_maxStackSize = maxStack
             };
             drop.m_itemData.m_dropPrefab = go;
             Translations["item_" + name.ToLowerInvariant()] = display;

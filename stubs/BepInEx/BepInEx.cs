@@ -31,8 +31,7 @@ namespace BepInEx
     {
         public enum DependencyFlags
         {
-            HardDependency = 1,
-            SoftDependency = 2
+            HardDependency = 1
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
@@ -53,9 +52,7 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -63,7 +60,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Instance = this };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);
         }

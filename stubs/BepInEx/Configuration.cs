@@ -93,7 +93,7 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
+        public bool SaveOnConfigSet { get; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {

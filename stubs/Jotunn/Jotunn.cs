@@ -79,9 +79,8 @@ namespace Jotunn.Managers
 
         public class RenderRequest
         {
-            public RenderRequest(GameObject target) => Target = target;
+            public RenderRequest(GameObject target) { }
 
-            public GameObject Target { get; }
             public int Width { get; set; } = 128;
             public int Height { get; set; } = 128;
             public Quaternion Rotation { get; set; } = Quaternion.identity;

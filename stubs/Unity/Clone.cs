@@ -21,7 +21,7 @@ internal static class Cloner
     private static readonly Dictionary<Type, FieldInfo[]> CompFields = new Dictionary<Type, FieldInfo[]>();
     private static readonly Dictionary<Type, FieldInfo[]> PlainFields = new Dictionary<Type, FieldInfo[]>();
 
-    internal static T Clone<T>(T original, Transform parent, bool stays, bool placed, Vector3 pos, Quaternion rot) where T : Object
+    internal static T Clone<T>(T original, Transform parent, bool placed, Vector3 pos, Quaternion rot) where T : Object
     {
         var src = original as GameObject ?? (original as Component)?._go
                   ?? throw new ArgumentException("Instantiate: this stand-in copies GameObjects and components only");
@@ -32,11 +32,9 @@ internal static class Cloner
         foreach (var (s, d) in pairs)
             foreach (var f in Fields(s.GetType())) f.SetValue(d, Map(f.GetValue(s), map, 0));
 
-        var st = src.transform;
         var rt = root.transform;
         rt.Reparent(parent);
         if (placed) { rt.position = pos; rt.rotation = rot; }
-        else if (parent is null || stays) rt.SetWorld(st.position, st.rotation, st.lossyScale);
         EngineHost.SyncTree(root);  // Awake/OnEnable, parent first, if the copy is active
         return (T)map[original];
     }
@@ -58,7 +56,6 @@ internal static class Cloner
         {
             var sc = s._comps[i];
             var dc = d.Add(sc.GetType(), false);
-            if (sc is Behaviour b) ((Behaviour)dc)._enabled = b._enabled;
             map[sc] = dc;
             pairs.Add((sc, dc));
         }

@@ -41,7 +41,7 @@ public static class EngineHost
         for (int i = 0; i < rn; i++)
         {
             var r = Routines[i];
-            if (!r._done && Time.frameCount >= r._frame && Time.time >= r._until && (r._wait == null || r._wait._done)) r.Step();
+            if (!r._done && Time.frameCount >= r._frame) r.Step();
         }
         for (int i = 0; i < n; i++)
         {
@@ -176,47 +176,23 @@ public static class EngineHost
     }
 }
 
-public class YieldInstruction { }
-
-public sealed class WaitForSeconds : YieldInstruction
-{
-    internal readonly float _seconds;
-    public WaitForSeconds(float seconds) { _seconds = seconds; }
-}
-
-// A running coroutine: a stack of iterators (nested IEnumerator yields run as sub-coroutines).
-public sealed class Coroutine : YieldInstruction
+// A running coroutine: each yield resumes it on the next frame.
+public sealed class Coroutine
 {
     internal readonly MonoBehaviour _owner;
-    private readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
+    private readonly IEnumerator _routine;
     internal int _frame;
-    internal float _until;
-    internal Coroutine _wait;
     internal bool _done;
 
-    internal Coroutine(MonoBehaviour owner, IEnumerator routine) { _owner = owner; _stack.Push(routine); }
+    internal Coroutine(MonoBehaviour owner, IEnumerator routine) { _owner = owner; _routine = routine; }
 
     internal void Step()
     {
-        _wait = null;
-        _until = 0f;
-        while (_stack.Count > 0)
-        {
-            var top = _stack.Peek();
-            bool more;
-            try { more = top.MoveNext(); }
-            catch (Exception e) { EngineHost.LogException(_owner, "coroutine", e); break; }
-            if (!more) { _stack.Pop(); continue; }
-            switch (top.Current)
-            {
-                case IEnumerator sub: _stack.Push(sub); continue;
-                case WaitForSeconds w: _until = Time.time + w._seconds; break;
-                case Coroutine c: _wait = c; break;
-            }
-            _frame = Time.frameCount + 1;
-            return;
-        }
-        _done = true;
+        bool more;
+        try { more = _routine.MoveNext(); }
+        catch (Exception e) { EngineHost.LogException(_owner, "coroutine", e); more = false; }
+        if (more) _frame = Time.frameCount + 1;
+        else _done = true;
     }
 }
 

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: vector, quaternion, matrix, bounds, colour maths, Mathf and Random
 // (not the real engine). Left-handed, Y up, Z forward; angles in degrees as in Unity.
 using System;
-using System.Globalization;
 
 namespace UnityEngine;
 
@@ -11,7 +10,6 @@ public struct Vector2
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => default;
     public static Vector2 one => new Vector2(1f, 1f);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
 }
 
 public struct Vector3
@@ -44,12 +42,6 @@ public struct Vector3
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator *(float d, Vector3 a) => a * d;
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-    // Approximate equality, as Unity's (difference under 1e-5).
-    public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-    public override bool Equals(object o) => o is Vector3 v && v.x == x && v.y == y && v.z == z;
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
 }
 
 public struct Quaternion
@@ -153,8 +145,6 @@ public struct Matrix4x4
 {
     public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
 
-    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
     {
         q = Quaternion.Normalize(q);
@@ -247,8 +237,6 @@ public struct Color
     public float r, g, b, a;
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static Color white => new Color(1f, 1f, 1f);
-    public static Color black => new Color(0f, 0f, 0f);
-    public static Color clear => new Color(0f, 0f, 0f, 0f);
     public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
 }
 
@@ -276,7 +264,6 @@ public static class Mathf
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
-    public static float Abs(float f) => Math.Abs(f);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float MoveTowards(float current, float target, float maxDelta)
@@ -317,13 +304,13 @@ public static class Mathf
     }
 }
 
-// Static xorshift128 generator, seeded from the clock at start (InitState for a fixed sequence).
+// Static xorshift128 generator, seeded from the clock at start.
 public static class Random
 {
     private static uint _x, _y, _z, _w;
     static Random() { InitState(Environment.TickCount); }
 
-    public static void InitState(int seed)
+    private static void InitState(int seed)
     {
         _x = (uint)seed;
         _y = _x * 1812433253u + 1u;

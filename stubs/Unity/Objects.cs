@@ -48,7 +48,6 @@ public class Object
     public static implicit operator bool(Object o) => !(o is null) && !o._destroyed;
     public override bool Equals(object other) => other is Object o ? this == o : other == null && _destroyed;
     public override int GetHashCode() => base.GetHashCode();
-    public override string ToString() => $"{name} ({GetType().FullName})";
 
     public static void Destroy(Object obj) { if (!(obj is null)) EngineHost.DeferDestroy(obj); }
     public static void DestroyImmediate(Object obj) { if (!(obj is null)) EngineHost.DestroyNow(obj); }
@@ -60,12 +59,10 @@ public class Object
         if (!(go is null)) go._persistent = true;
     }
 
-    public static T Instantiate<T>(T original) where T : Object
-        => Cloner.Clone(original, null, false, false, default, default);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays = false) where T : Object
-        => Cloner.Clone(original, parent, worldPositionStays, false, default, default);
+        => Cloner.Clone(original, parent, false, default, default);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent = null) where T : Object
-        => Cloner.Clone(original, parent, false, true, position, rotation);
+        => Cloner.Clone(original, parent, true, position, rotation);
 
     // Live components (or GameObjects) of active objects, in creation order.
     public static T[] FindObjectsOfType<T>() where T : Object => SceneObjects<T>(true).ToArray();
@@ -86,7 +83,7 @@ public class Object
 [AttributeUsage(AttributeTargets.Field)]
 public sealed class SerializeField : Attribute { }
 
-public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+public enum PrimitiveType { Cube }
 
 public sealed class GameObject : Object
 {
@@ -94,8 +91,6 @@ public sealed class GameObject : Object
     internal bool _active = true, _persistent;
 
     public int layer { get; set; }
-
-    public GameObject() : this("New Game Object") { }
 
     public GameObject(string name, params Type[] components)
     {
@@ -175,7 +170,6 @@ public sealed class GameObject : Object
 
     public static GameObject CreatePrimitive(PrimitiveType type)
     {
-        if (type != PrimitiveType.Cube) throw new NotSupportedException("this stand-in builds only PrimitiveType.Cube");
         var go = new GameObject("Cube");
         go.AddComponent<MeshFilter>().sharedMesh = Mesh.UnitCube;
         go.AddComponent<MeshRenderer>().sharedMaterial = Material.DefaultMaterial;
@@ -189,22 +183,13 @@ public class Component : Object
     internal GameObject _go;
     public GameObject gameObject => _go;
     public Transform transform => _go.transform;
-    public Component GetComponent(Type type) => _go.GetComponent(type);
     public T GetComponent<T>() => _go.GetComponent<T>();
     public T GetComponentInParent<T>(bool includeInactive = false) => _go.GetComponentInParent<T>(includeInactive);
     public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);
 }
 
-public class Behaviour : Component
-{
-    internal bool _enabled = true;
-    public bool enabled
-    {
-        get => _enabled;
-        set { if (_enabled == value) return; _enabled = value; (this as MonoBehaviour)?.Sync(); }
-    }
-}
+public class Behaviour : Component { }
 
 public class MonoBehaviour : Behaviour
 {
@@ -223,11 +208,10 @@ public class MonoBehaviour : Behaviour
             Send(EngineHost.Awake);
             act = !_destroyed && !_dying && _go.activeInHierarchy;
         }
-        bool on = act && _enabled;
-        if (on != _on)
+        if (act != _on)
         {
-            _on = on;
-            Send(on ? EngineHost.OnEnable : EngineHost.OnDisable);
+            _on = act;
+            Send(act ? EngineHost.OnEnable : EngineHost.OnDisable);
         }
         if (!act && _hadRoutines) EngineHost.StopRoutines(this);
     }

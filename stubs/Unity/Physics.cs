@@ -13,10 +13,6 @@ public struct LayerMask
         "effect", "character", "piece", "terrain", "item", "Default_small", "static_solid", "piece_nonsolid"
     };
 
-    public int value;
-    public static implicit operator int(LayerMask m) => m.value;
-    public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-
     public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
 
     public static int GetMask(params string[] layerNames)
@@ -31,22 +27,14 @@ public struct LayerMask
     }
 }
 
-public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+public enum QueryTriggerInteraction { Ignore = 1, Collide = 2 }
 
 public struct RaycastHit
 {
     public Vector3 point { get; internal set; }
-    public Vector3 normal { get; internal set; }
-    public float distance { get; internal set; }
-    public Collider collider { get; internal set; }
-    public Transform transform => collider?.transform;
 }
 
-public class Collider : Component
-{
-    public bool enabled { get; set; } = true;
-    public bool isTrigger { get; set; }
-}
+public class Collider : Component { }
 
 public class BoxCollider : Collider
 {
@@ -79,17 +67,13 @@ public class BoxCollider : Collider
 
 public static class Physics
 {
-    public const int DefaultRaycastLayers = ~(1 << 2);
-    public static bool queriesHitTriggers { get; set; } = true;
-
-    // Every enabled box collider on an active object in the mask whose world box touches the sphere.
-    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+    // Every box collider on an active object in the mask whose world box touches the sphere (no collider is a trigger here).
+    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
     {
         var r = new System.Collections.Generic.List<Collider>();
         foreach (var c in EngineHost.Colliders)
         {
-            if (!Counts(c, layerMask, queryTriggerInteraction)) continue;
+            if (!Counts(c, layerMask)) continue;
             var b = (BoxCollider)c;
             b.UpdateBox();
             var d = position - b._c;
@@ -101,8 +85,8 @@ public static class Physics
     }
 
     // Nearest box hit along the ray (slab test); a ray starting inside a box does not hit that box.
-    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-        int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
+        QueryTriggerInteraction queryTriggerInteraction)
     {
         hitInfo = default;
         var dir = direction.normalized;
@@ -111,14 +95,13 @@ public static class Physics
         bool found = false;
         foreach (var c in EngineHost.Colliders)
         {
-            if (!Counts(c, layerMask, queryTriggerInteraction)) continue;
+            if (!Counts(c, layerMask)) continue;
             var b = (BoxCollider)c;
             b.UpdateBox();
             var o = origin - b._c;
             Vector3[] u = b._u;
             float[] h = b._h;
             float t0 = float.NegativeInfinity, t1 = float.PositiveInfinity;
-            Vector3 n = default;
             bool miss = false;
             for (int i = 0; i < 3 && !miss; i++)
             {
@@ -126,21 +109,18 @@ public static class Physics
                 if (Math.Abs(dd) < 1e-9f) { miss = Math.Abs(od) > h[i]; continue; }
                 float ta = (-h[i] - od) / dd, tb = (h[i] - od) / dd;
                 if (ta > tb) (ta, tb) = (tb, ta);
-                if (ta > t0) { t0 = ta; n = dd > 0f ? -u[i] : u[i]; }
+                if (ta > t0) t0 = ta;
                 t1 = Math.Min(t1, tb);
                 miss = t0 > t1;
             }
             if (miss || t0 < 0f || t0 > best) continue;
             best = t0;
             found = true;
-            hitInfo = new RaycastHit { point = origin + dir * t0, normal = n, distance = t0, collider = c };
+            hitInfo = new RaycastHit { point = origin + dir * t0 };
         }
         return found;
     }
 
-    private static bool Counts(Collider c, int mask, QueryTriggerInteraction q)
-    {
-        if (c._destroyed || !c.enabled || !(c is BoxCollider) || ((mask >> c._go.layer) & 1) == 0 || !c._go.activeInHierarchy) return false;
-        return !c.isTrigger || q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-    }
+    private static bool Counts(Collider c, int mask)
+        => !c._destroyed && c is BoxCollider && ((mask >> c._go.layer) & 1) != 0 && c._go.activeInHierarchy;
 }

@@ -9,8 +9,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Vulkan = 21 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
 }
 
 namespace UnityEngine
@@ -120,13 +120,7 @@ namespace UnityEngine
     [Serializable]
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-        }
     }
 
     public sealed class LODGroup : Component
@@ -148,7 +142,7 @@ namespace UnityEngine
                 string[] basic = { "_Color", "_MainTex" };
                 string[] standard = { "_Color", "_MainTex", "_Metallic", "_Glossiness", "_BumpMap", "_MetallicGlossMap",
                                       "_EmissionMap", "_OcclusionMap", "_DetailAlbedoMap", "_DetailNormalMap" };
-                _builtIn = new[] { "Standard", "Sprites/Default", "Unlit/Color", "Custom/Creature", "Custom/Piece" }
+                _builtIn = new[] { "Standard", "Sprites/Default", "Unlit/Color", "Custom/Piece" }
                     .ToDictionary(n => n, n => new Shader { _name = n, _props = n == "Standard" ? standard : basic });
             }
             return name != null && _builtIn.TryGetValue(name, out var s) ? s : null;
@@ -173,26 +167,19 @@ namespace UnityEngine
         internal static Material DefaultMaterial => _default ?? (_default = new Material(Shader.Find("Standard")) { name = "Default-Material" });
 
         public Shader shader { get; set; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale
-        {
-            get => _props.TryGetValue("_MainTex_Scale", out var v) ? (Vector2)v : Vector2.one;
-            set => _props["_MainTex_Scale"] = value;
-        }
+        public Color color { set => SetColor("_Color", value); }
+        public Texture mainTexture { set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureScale { set => _props["_MainTex_Scale"] = value; }
 
         public bool HasProperty(string name) => !(shader is null) && Array.IndexOf(shader._props, name) >= 0;
         public void SetFloat(string name, float value) => _props[name] = value;
         public void SetColor(string name, Color value) => _props[name] = value;
         public void SetTexture(string name, Texture value) => _props[name] = value;
-        public float GetFloat(string name) => _props.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public Color GetColor(string name) => _props.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
-        public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat = 0 }
 
     public class Texture : Object
     {
@@ -210,11 +197,8 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             _px = new Color[width * height];  // starts transparent black
         }
-
-        public TextureFormat format { get; }
 
         public void SetPixels(Color[] colors)
         {
@@ -287,11 +271,7 @@ namespace UnityEngine
     {
         private Sprite() { }
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        // In pixels, as Unity reports it.
-        public Vector2 pivot { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-            => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), _name = texture?.name ?? "" };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, _name = texture?.name ?? "" };
     }
 }

@@ -33,7 +33,7 @@ public class Transform : Component, IEnumerable
         foreach (var c in _children) c.Invalidate();
     }
 
-    public Transform parent { get => _parent; set => SetParent(value, true); }
+    public Transform parent => _parent;
     public void SetParent(Transform p) => SetParent(p, true);
 
     public void SetParent(Transform p, bool worldPositionStays)
@@ -96,7 +96,6 @@ public class Transform : Component, IEnumerable
 
     public Vector3 forward => rotation * Vector3.forward;
     public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
 
     public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) => Turn(Quaternion.Euler(eulers), relativeTo);
     public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) => Turn(Quaternion.AngleAxis(angle, axis), relativeTo);

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     public sealed class Canvas : Behaviour
     {
@@ -36,7 +36,7 @@ namespace UnityEngine.UI
 {
     public class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ScaleWithScreenSize }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public float matchWidthOrHeight { get; set; }
@@ -78,14 +78,14 @@ namespace UnityEngine.UI
     public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEvent { }
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
     }
 }
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
+    public enum TextAlignmentOptions { TopLeft, Top, Left, Center }
+    public enum TextWrappingModes { Normal = 1 }
 
     public class TMP_FontAsset : ScriptableObject { }
 

@@ -5,7 +5,6 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public string m_name = "";
     private float m_health = 100f;
 
     public void SetHealth(float health) => m_health = health;

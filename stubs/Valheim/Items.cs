@@ -8,7 +8,7 @@ public class Skills
 {
     public enum SkillType
     {
-        None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Unarmed, Pickaxes, WoodCutting, Fishing
+        None, Swords, Knives, Blocking, Bows, Pickaxes, Fishing
     }
 }
 
@@ -67,9 +67,8 @@ public class ItemDrop : MonoBehaviour
 
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands,
-            Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft,
-            Trinket
+            None, Material, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, TwoHandedWeapon, Torch, Shoulder, Utility, Tool,
+            TwoHandedWeaponLeft, Trinket
         }
 
         [Serializable]
@@ -78,7 +77,6 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public ItemType m_itemType;
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public Skills.SkillType m_skillType;
             public PieceTable m_buildPieces;
         }

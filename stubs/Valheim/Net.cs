@@ -38,9 +38,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => UserID.GetHashCode() * 397 ^ (int)ID;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 public static class ZDOMan

@@ -9,7 +9,7 @@ public class Piece : MonoBehaviour
 {
     public enum PieceCategory
     {
-        Misc = 0, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Max, All = 100
+        Misc = 0, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Max
     }
 
     public string m_name = "";
@@ -83,7 +83,7 @@ public class Container : MonoBehaviour
 {
     public enum PrivacySetting
     {
-        Private, Group, Public
+        Private, Public
     }
 
     public string m_name = "Container";
@@ -118,7 +118,7 @@ public class Container : MonoBehaviour
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
     }
 
-    // No groups here, so Group is the creator alone, like Private.
+    // Private: the creator alone.
     private bool CheckAccess(long playerID)
     {
         if (m_privacy == PrivacySetting.Public) return true;
