@@ -236,11 +236,22 @@ namespace PritaNex.Example
             Chests["chest3"] = Place("piece_chest", "chest3", new Vector3(0f, 0f, 4f), PlayerId).GetComponent<Container>();
             Chests["private"] = Place("piece_chest", "private", new Vector3(3f, 0f, -3f), OtherPlayerId).GetComponent<Container>();
             Chests["private"].m_privacy = Container.PrivacySetting.Private;
+            var puts = new List<string> { "chest1 KnifeFlint", "chest1 SwordBronze", "chest1 Wood 20", "chest2 ArmorLeatherChest",
+                                          "chest2 ShieldWood 2", "chest3 SwordIron", "chest3 PickaxeAntler", "chest3 CapeDeerHide", "private KnifeFlint" };
+            // A loaded Kvist or item-drawer mod has one of its chests here, which the Shredder must leave alone.
+            string[] mods = _loaded.Split(',');
+            if (mods.Contains("kvist")) Mark("nest", typeof(Kvist.KvistNest), new Vector3(-5f, 0f, 1f), puts);
+            if (mods.Contains("drawers")) Mark("drawer", typeof(ItemDrawers.Drawer), new Vector3(5f, 0f, 3f), puts);
 
-            foreach (string put in new[] { "chest1 KnifeFlint", "chest1 SwordBronze", "chest1 Wood 20", "chest2 ArmorLeatherChest",
-                                           "chest2 ShieldWood 2", "chest3 SwordIron", "chest3 PickaxeAntler", "chest3 CapeDeerHide", "private KnifeFlint" })
-                Put(("put " + put).Split(' '), false);
+            foreach (string put in puts) Put(("put " + put).Split(' '), false);
             Run(FrameTime);
+        }
+
+        private void Mark(string name, Type mark, Vector3 position, List<string> puts)
+        {
+            Chests[name] = Place("piece_chest", name, position, PlayerId).GetComponent<Container>();
+            Chests[name].gameObject.AddComponent(mark);
+            puts.Add(name + " KnifeFlint");
         }
 
         /// A piece placed from its registered prefab, its creator set as the game does when a player builds it.
@@ -331,8 +342,9 @@ namespace PritaNex.Example
                 else if (item.m_shared.m_maxStackSize > 1) item.m_stack = int.Parse(arg); // a number is the amount for stackables
                 else item.m_quality = int.Parse(arg);
             }
+            string what = Describe(item); // AddItem may split the item over stacks
             bool added = chest.GetInventory().AddItem(item);
-            if (say) Console.WriteLine(added ? $"Put {Describe(item)} into {w[1]}" : $"No room in {w[1]}");
+            if (say) Console.WriteLine(added ? $"Put {what} into {w[1]}" : $"No room in {w[1]}");
         }
 
         private static string Describe(ItemDrop.ItemData item)

@@ -64,6 +64,12 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
+    // Escape closes an open inventory.
+    private void Update()
+    {
+        if (m_visible && ZInput.GetKeyDown(KeyCode.Escape)) Hide();
+    }
+
     public void Show(Container container)
     {
         if (m_currentContainer != null && m_currentContainer != container) m_currentContainer.SetInUse(false);

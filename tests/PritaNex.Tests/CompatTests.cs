@@ -62,16 +62,14 @@ namespace PritaNex.Tests
             w.Execute("wait 6");
             Assert.Equal("", zdo.GetString(label, ""));
 
-            w.Chests["chest1"].gameObject.AddComponent<Kvist.KvistNest>();
-            w.Chests["chest2"].gameObject.AddComponent<ItemDrawers.Drawer>();
-            Host.Cut(w, (0, 3), (1, 1), (2, 1));
+            Host.Cut(w, (0, 1));
             w.Execute("pritanex_why");
             Assert.Contains("SKIPPED: Kvist's nest", Host.Log);
             Assert.Contains("SKIPPED: item drawer", Host.Log);
             w.Execute("wait 20");
-            Assert.Equal(3, w.Chests["chest1"].GetInventory().NrOfItems());
-            Assert.Equal(2, w.Chests["chest2"].GetInventory().NrOfItems());
-            Assert.Equal(2, w.Chests["chest3"].GetInventory().NrOfItems());
+            Assert.Equal(0, Host.Count(w.Chests["chest1"], "KnifeFlint"));
+            Assert.Equal(1, Host.Count(w.Chests["nest"], "KnifeFlint"));
+            Assert.Equal(1, Host.Count(w.Chests["drawer"], "KnifeFlint"));
         }
     }
 }
