@@ -236,22 +236,24 @@ namespace PritaNex.Example
             Chests["chest3"] = Place("piece_chest", "chest3", new Vector3(0f, 0f, 4f), PlayerId).GetComponent<Container>();
             Chests["private"] = Place("piece_chest", "private", new Vector3(3f, 0f, -3f), OtherPlayerId).GetComponent<Container>();
             Chests["private"].m_privacy = Container.PrivacySetting.Private;
-            var puts = new List<string> { "chest1 KnifeFlint", "chest1 SwordBronze", "chest1 Wood 20", "chest2 ArmorLeatherChest",
-                                          "chest2 ShieldWood 2", "chest3 SwordIron", "chest3 PickaxeAntler", "chest3 CapeDeerHide", "private KnifeFlint" };
             // A loaded Kvist or item-drawer mod has one of its chests here, which the Shredder must leave alone.
             string[] mods = _loaded.Split(',');
-            if (mods.Contains("kvist")) Mark("nest", typeof(Kvist.KvistNest), new Vector3(-5f, 0f, 1f), puts);
-            if (mods.Contains("drawers")) Mark("drawer", typeof(ItemDrawers.Drawer), new Vector3(5f, 0f, 3f), puts);
+            if (mods.Contains("kvist")) Mark("nest", typeof(Kvist.KvistNest), new Vector3(-5f, 0f, 1f));
+            if (mods.Contains("drawers")) Mark("drawer", typeof(ItemDrawers.Drawer), new Vector3(5f, 0f, 3f));
 
-            foreach (string put in puts) Put(("put " + put).Split(' '), false);
+            foreach (string put in new[] { "chest1 KnifeFlint", "chest1 SwordBronze", "chest1 Wood 20", "chest2 ArmorLeatherChest",
+                                           "chest2 ShieldWood 2", "chest3 SwordIron", "chest3 PickaxeAntler", "chest3 CapeDeerHide", "private KnifeFlint" })
+                Put(("put " + put).Split(' '), false);
             Run(FrameTime);
         }
 
-        private void Mark(string name, Type mark, Vector3 position, List<string> puts)
+        /// A chest holding a Flint knife, marked with the given mod's component.
+        private void Mark(string name, Type mark, Vector3 position)
         {
-            Chests[name] = Place("piece_chest", name, position, PlayerId).GetComponent<Container>();
-            Chests[name].gameObject.AddComponent(mark);
-            puts.Add(name + " KnifeFlint");
+            var go = Place("piece_chest", name, position, PlayerId);
+            go.AddComponent(mark);
+            Chests[name] = go.GetComponent<Container>();
+            Put(new[] { "put", name, "KnifeFlint" }, false);
         }
 
         /// A piece placed from its registered prefab, its creator set as the game does when a player builds it.

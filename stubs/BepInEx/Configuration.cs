@@ -69,7 +69,7 @@ namespace BepInEx.Configuration
             set
             {
                 _value = value;
-                if (File != null && File.SaveOnConfigSet) File.Save();
+                File?.Save();
             }
         }
 
@@ -93,7 +93,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -102,7 +101,7 @@ namespace BepInEx.Configuration
             if (_read.TryGetValue((section, key), out string text) && entry.TryParse(text, out object v)) entry.BoxedValue = v;
             _entries.Add(entry);
             entry.File = this;
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
