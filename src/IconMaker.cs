@@ -132,6 +132,9 @@ namespace PritaNex
                 // The yaw is padded to three digits, as in shredder_yaw045.png, and WriteAllBytes
                 // replaces any earlier file of that name.
                 File.WriteAllBytes(Path.Combine(dir, $"shredder_yaw{yaw:000}.png"), s.texture.EncodeToPNG());
+                // Only the file is kept; the sprite and its texture are released at once.
+                UnityEngine.Object.Destroy(s.texture);
+                UnityEngine.Object.Destroy(s);
                 n++;
             }
             return n > 0 ? $"{n} renders written to {dir}" : "rendering failed (see the log)";

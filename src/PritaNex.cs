@@ -519,6 +519,8 @@ namespace PritaNex
                 }
             }
 
+            // Taken now, so a later item's model build cannot change this drop's long/short motion.
+            bool isLong = _isLong;
             Transform frame = _throat != null ? _throat.parent : transform;
             Vector3 start = _mouth != null ? _mouth.position : transform.position + Vector3.up * 1.5f;
             Vector3 teeth = _throat != null ? _throat.position : transform.position + Vector3.up;
@@ -528,7 +530,7 @@ namespace PritaNex
                 // in flight.
                 model.SetParent(transform, true);
                 model.position = start;
-                if (_isLong)
+                if (isLong)
                 {
                     // Maps the model's longest axis onto the frame's right axis, with a random
                     // roll about that axis, so long items fall lengthwise across the frame.
@@ -542,7 +544,7 @@ namespace PritaNex
             }
 
             Vector3 scale0 = model != null ? model.localScale : Vector3.one;
-            Vector3 spin = _isLong
+            Vector3 spin = isLong
                 ? frame.right * UnityEngine.Random.Range(-160f, 160f) + UnityEngine.Random.insideUnitSphere * 15f
                 : new Vector3(UnityEngine.Random.Range(-160f, 160f), UnityEngine.Random.Range(-160f, 160f), UnityEngine.Random.Range(-160f, 160f));
 
@@ -570,7 +572,7 @@ namespace PritaNex
             // Each hop lands and settles a bit flatter than the one before it.
             float height = UnityEngine.Random.Range(0.14f, 0.26f);
             float shrink = UnityEngine.Random.Range(0.45f, 0.65f);
-            Vector3 drift = frame.right * UnityEngine.Random.Range(-1f, 1f) * (_isLong ? 0.06f : 0.25f)
+            Vector3 drift = frame.right * UnityEngine.Random.Range(-1f, 1f) * (isLong ? 0.06f : 0.25f)
                 + frame.forward * UnityEngine.Random.Range(-0.05f, 0.05f);
 
             for (int i = 0; i < hops; i++)
@@ -607,7 +609,7 @@ namespace PritaNex
                 height *= shrink;
 
                 // Long items keep most of their spin; others tumble more freely after each landing
-                spin = Vector3.Lerp(spin, UnityEngine.Random.insideUnitSphere * 200f, _isLong ? 0.15f : 0.5f);
+                spin = Vector3.Lerp(spin, UnityEngine.Random.insideUnitSphere * 200f, isLong ? 0.15f : 0.5f);
             }
 
             // Sink into the frame, shrinking until gone

@@ -233,12 +233,10 @@ namespace PritaNex
             foreach (var mf in go.GetComponentsInChildren<MeshFilter>(true))
             {
                 if (mf.GetComponent<Renderer>() == null || IsSnow(mf.GetComponent<Renderer>())) continue;
-                bool onLid = false;
-                foreach (GameObject lid in lids)
-                {
-                    if (mf.transform.IsChildOf(lid.transform)) onLid = true;
-                }
-                if (!onLid) { keep = mf.transform; break; }
+                // The body is the mesh that stands on the floor of the whole chest, under a lid
+                // object or not; a mesh under a hidden object measures zero and is passed over.
+                Bounds mb = LocalBounds(mf.transform, go.transform);
+                if (mb.size.y > 0f && mb.min.y <= full.min.y + 0.01f) { keep = mf.transform; break; }
             }
 
             foreach (GameObject lid in lids)

@@ -51,6 +51,34 @@ namespace PritaNex.Tests
         }
 
         [Fact]
+        public void A_base_chest_whose_body_sits_under_its_closed_lid_keeps_that_lid()
+        {
+            Host.Start();
+            var chest = ZNetScene.instance.GetPrefab("piece_chest");
+            Transform body = chest.GetComponentsInChildren<Transform>(true).First(t => t.name == "body");
+            Transform parent = body.parent;
+            var table = ZNetScene.instance.GetPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+            GameObject built = Registration.Prefab;
+            body.SetParent(chest.GetComponent<Container>().m_closed.transform, true);
+            try
+            {
+                Registration.Prefab = null;
+                Host.Start();
+                var names = Registration.Prefab.GetComponentsInChildren<Transform>(true).Select(t => t.name).ToList();
+                Assert.Contains("body", names);
+                Assert.Contains("lid_closed", names);
+                Assert.DoesNotContain("lid_open", names);
+            }
+            finally
+            {
+                body.SetParent(parent, true);
+                table.m_pieces.Remove(Registration.Prefab);
+                Object.DestroyImmediate(Registration.Prefab);
+                Registration.Prefab = built;
+            }
+        }
+
+        [Fact]
         public void Headless_server_skips_visuals_and_the_piece_still_shreds()
         {
             string output = Host.RunExample("-nographics", "altuse", "click 2", "click 15", "wait 8", "chests", "quit");
