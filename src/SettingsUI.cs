@@ -9,8 +9,6 @@ namespace PritaNex;
 
 internal class SettingsUI : MonoBehaviour
 {
-    public SettingsUI() {}
-
     private static SettingsUI _instance;
     private static TMP_FontAsset _font;
 
@@ -125,15 +123,15 @@ internal class SettingsUI : MonoBehaviour
             new Vector2(0, y), new Vector2(560, 26));
         y -= 46f;
 
-        _cutValues = new TMP_Text[5];
-        for (int i = 0; i < 5; i++)
+        _cutValues = new TMP_Text[Salvage.CatCount];
+        for (int i = 0; i < Salvage.CatCount; i++)
         {
             // Copy the loop variable. Otherwise every closure would see the final value of i (5)
             // and index past the array.
             int idx = i;
             // Cut ranges from 0 to 8, and 0 means the category is off.
             _cutValues[i] = Row(panelRt, Salvage.CatNames[i], y, () => { _edit.Cut[idx] = Mathf.Max(0, _edit.Cut[idx] - 1); Refresh(); },
-                () => { _edit.Cut[idx] = Mathf.Min(8, _edit.Cut[idx] + 1); Refresh(); });
+                () => { _edit.Cut[idx] = Mathf.Min(Tiers.Max, _edit.Cut[idx] + 1); Refresh(); });
             y -= 46f;
         }
 
@@ -303,7 +301,7 @@ internal class SettingsUI : MonoBehaviour
 /// Shared settings payload.
 internal class ShredSettings
 {
-    public int[] Cut = new int[5];
+    public int[] Cut = new int[Salvage.CatCount];
     public float Radius;
     public int MaxRarity;
     public bool Paused;

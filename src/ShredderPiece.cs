@@ -87,7 +87,7 @@ namespace PritaNex
             var s = new ShredSettings();
             if (!Valid) return s;
             var z = NView.GetZDO();
-            for (int i = 0; i < s.Cut.Length; i++) s.Cut[i] = Mathf.Clamp(z.GetInt(KCut[i], 0), 0, 8);
+            for (int i = 0; i < s.Cut.Length; i++) s.Cut[i] = Mathf.Clamp(z.GetInt(KCut[i], 0), 0, Tiers.Max);
             s.Radius = z.GetFloat(KRadius, 0f);
             if (s.Radius <= 0f) s.Radius = Cfg.DefaultRadius;
             s.Radius = Mathf.Clamp(s.Radius, 2f, Cfg.MaxRadius);
@@ -121,7 +121,7 @@ namespace PritaNex
             for (int i = 0; i < 5; i++) bonus[i] = p.ReadSingle();
             string by = p.ReadString();
             var z = NView.GetZDO();
-            for (int i = 0; i < s.Cut.Length; i++) z.Set(KCut[i], Mathf.Clamp(s.Cut[i], 0, 8));
+            for (int i = 0; i < s.Cut.Length; i++) z.Set(KCut[i], Mathf.Clamp(s.Cut[i], 0, Tiers.Max));
             z.Set(KRadius, Mathf.Clamp(s.Radius, 2f, Cfg.MaxRadius));
             z.Set(KRarity, Mathf.Clamp(s.MaxRarity, 0, 2));
             z.Set(KPaused, s.Paused);
@@ -368,7 +368,7 @@ namespace PritaNex
         private bool Matches(ItemDrop.ItemData item, ShredSettings s, out Recipe recipe, out int tier, out string why)
         {
             recipe = null;
-            tier = -1;
+            tier = Tiers.Unknown;
             why = null;
             ItemDrop.ItemData.SharedData sd = item?.m_shared;
             if (sd == null) return false;
@@ -385,8 +385,8 @@ namespace PritaNex
 
             string prefab = item.m_dropPrefab != null ? item.m_dropPrefab.name : recipe.m_item.name;
             tier = Tiers.ItemTier(prefab, recipe);
-            if (tier == 99) { why = "BiomeOverrides says Never"; return false; }
-            if (tier == -1) { why = "unknown biome"; return false; }
+            if (tier == Tiers.Never) { why = "BiomeOverrides says Never"; return false; }
+            if (tier == Tiers.Unknown) { why = "unknown biome"; return false; }
             if (tier > cutoff) { why = $"{Tiers.Name(tier)} is above the {Tiers.Name(cutoff)} cutoff"; return false; }
 
             if (!StationNear(recipe, s.Radius)) { why = "its crafting/repair station isn't within range"; return false; }
@@ -430,7 +430,7 @@ namespace PritaNex
 
             lines.Add($"why: Shredder status={CurrentStatus}, I own it={NView.IsOwner()}, paused={s.Paused}, radius {s.Radius:0}m, " +
                       $"max rarity {s.MaxRarity}, PoV={Compat.Pov}, cutoffs: " +
-                      string.Join(", ", Enumerable.Range(0, 5).Select(i => $"{(Cat)i}={Tiers.Name(s.Cut[i])}")));
+                      string.Join(", ", Enumerable.Range(0, Salvage.CatCount).Select(i => $"{(Cat)i}={Tiers.Name(s.Cut[i])}")));
 
             var seen = new HashSet<Container>();
             foreach (Collider h in Physics.OverlapSphere(transform.position, s.Radius, PieceMask, QueryTriggerInteraction.Collide))
