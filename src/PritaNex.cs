@@ -389,8 +389,8 @@ namespace PritaNex
         internal const string ThroatName = "lynx_throat";
         internal const string MouthName = "lynx_mouth";
 
-        private Transform _a;
-        private Transform _b;
+        private Transform _shaftA;
+        private Transform _shaftB;
         private Transform _throat;
         private Transform _mouth;
 
@@ -404,8 +404,8 @@ namespace PritaNex
 
         private void Awake()
         {
-            _a = Find(ShaftAName);
-            _b = Find(ShaftBName);
+            _shaftA = Find(ShaftAName);
+            _shaftB = Find(ShaftBName);
             _throat = Find(ThroatName);
             _mouth = Find(MouthName);
             _piece = GetComponent<ShredderPiece>();
@@ -430,7 +430,7 @@ namespace PritaNex
         private void Update()
         {
             // Without both shafts nothing spins, though drops still play.
-            if (_a == null || _b == null)
+            if (_shaftA == null || _shaftB == null)
             {
                 return;
             }
@@ -455,7 +455,7 @@ namespace PritaNex
 
             // Spin-up is faster than spin-down. Going from 35 to 260 deg/s takes 225 / 900 = 0.25
             // s, while going from 260 back to 0 takes 260 / 250 ≈ 1.04 s.
-            _speed = Mathf.MoveTowards(_speed, target, ((target > _speed) ? 900f : 250f) * Time.deltaTime);
+            _speed = Mathf.MoveTowards(_speed, target, (target > _speed ? 900f : 250f) * Time.deltaTime);
             // Below this speed the shafts hold their last angle instead of creeping.
             if (_speed <= 0.01f)
             {
@@ -468,8 +468,8 @@ namespace PritaNex
 
             // A blade mesh with the same angle on both shafts meets itself every
             // 180 degrees instead of passing, so the second shaft is offset.
-            _a.localRotation = Quaternion.Euler(_angle, 0f, 0f);
-            _b.localRotation = Quaternion.Euler(-_angle + 22.5f, 0f, 0f);
+            _shaftA.localRotation = Quaternion.Euler(_angle, 0f, 0f);
+            _shaftB.localRotation = Quaternion.Euler(-_angle + 22.5f, 0f, 0f);
         }
 
         // Candidate vanilla prefabs, one picked at random per effect
@@ -487,22 +487,21 @@ namespace PritaNex
         // speed until the item is gone.
         internal void PlayShred(string itemPrefab)
         {
-            // FallTime / hops / hop / SinkTime
             float fall = UnityEngine.Random.Range(0.8f, 1.0f);
             // The int overload excludes the upper bound, so there are 2 to 4 hops.
-            int n = UnityEngine.Random.Range(2, 5);
-            float h = UnityEngine.Random.Range(0.42f, 0.6f);    // hop span
+            int hops = UnityEngine.Random.Range(2, 5);
+            float hop = UnityEngine.Random.Range(0.42f, 0.6f);    // hop span
             float sink = UnityEngine.Random.Range(0.85f, 1.2f);
 
             // The burst covers the whole drop plus a 0.4 s tail. A fall of 0.9, three hops of 0.5
             // and a sink of 1.0 give 3.8 s. A new shred overwrites the remaining time rather than
             // adding to it.
-            _burst = fall + (n * h) + sink + 0.4f;
-            StartCoroutine(Drop(itemPrefab, fall, n, h, sink));
+            _burst = fall + hops * hop + sink + 0.4f;
+            StartCoroutine(Drop(itemPrefab, fall, hops, hop, sink));
         }
 
         // Fall, a few bounces on the teeth, then sink out of sight
-        private IEnumerator Drop(string itemPrefab, float FallTime, int hops, float hop, float SinkTime)
+        private IEnumerator Drop(string itemPrefab, float fallTime, int hops, float hop, float sinkTime)
         {
             // A failed build leaves model null; the drop still runs its timing and effects with
             // nothing visible.
@@ -553,11 +552,11 @@ namespace PritaNex
 
             // Fall in, easing in
             float t = 0f;
-            while (t < FallTime)
+            while (t < fallTime)
             {
                 if (model != null)
                 {
-                    float p = t / FallTime;
+                    float p = t / fallTime;
                     // p * p eases in: halfway through the fall time the model has covered a
                     // quarter of the distance.
                     model.position = Vector3.Lerp(start, rest, p * p);
@@ -590,7 +589,7 @@ namespace PritaNex
                         float p = u / t;
                         // Sinks from 0 to 0.04 below the path across all hops, so the item settles
                         // gradually.
-                        float s = (0.04f * (i + p) / hops);
+                        float s = 0.04f * (i + p) / hops;
                         // sin(p * π) is 0 at both ends, so each hop leaves from and lands on from
                         // and to exactly.
                         model.position = Vector3.Lerp(from, to, p) + Vector3.up * (Mathf.Sin(p * Mathf.PI) * height - s);
@@ -615,11 +614,11 @@ namespace PritaNex
             // Sink into the frame, shrinking until gone
             float sparkRate = UnityEngine.Random.Range(3f, 9f);
             t = 0f;
-            while (t < SinkTime)
+            while (t < sinkTime)
             {
                 if (model != null)
                 {
-                    float p = t / SinkTime;
+                    float p = t / sinkTime;
                     model.position = rest + Vector3.down * (0.3f * p * p)
                         + UnityEngine.Random.insideUnitSphere * 0.025f * (1f - p);
                     // Scale falls to 5% on a p² curve, so most of the shrinking happens near the
@@ -630,7 +629,7 @@ namespace PritaNex
 
                 // Sparks stop for the last 30% of the sink. A per-frame chance of deltaTime × rate
                 // gives about rate sparks per second, between 3 and 9.
-                if (t < SinkTime * 0.7f && UnityEngine.Random.value < Time.deltaTime * sparkRate)
+                if (t < sinkTime * 0.7f && UnityEngine.Random.value < Time.deltaTime * sparkRate)
                 {
                     Fx(Kind.Spark, rest + Vector3.down * 0.1f, UnityEngine.Random.Range(0.5f, 0.9f));
                 }

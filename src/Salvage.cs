@@ -155,7 +155,7 @@ namespace PritaNex
         internal static bool Fits(Inventory inv, List<Payout> payouts)
         {
             if (payouts.Count == 0) return true;
-            int emptiness = inv.GetEmptySlots();
+            int emptySlots = inv.GetEmptySlots();
             // Existing stacks are matched against the current world level, the same level Pay
             // stamps on new items.
             float wl = Game.m_worldLevel;
@@ -169,10 +169,10 @@ namespace PritaNex
                 {
                     // Example: 70 to add with 20 free in existing stacks and a max stack of 50
                     // leaves 50 and needs 1 slot; 51 would need 2.
-                    emptiness -= (rem + maxStack - 1) / maxStack; // stacks the remainder would open
+                    emptySlots -= (rem + maxStack - 1) / maxStack; // stacks the remainder would open
                     // Each payout is checked against existing stacks on its own, while empty slots
                     // are shared across all of them.
-                    if (emptiness < 0) return false;
+                    if (emptySlots < 0) return false;
                 }
             }
             return true;
