@@ -5,7 +5,6 @@
  */
 using System.Collections;
 using System.IO;
-using UnityEngine;
 
 namespace PritaNex
 {

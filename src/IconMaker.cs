@@ -6,7 +6,6 @@
  */
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using BepInEx;
 using Jotunn.Managers;
 using UnityEngine;

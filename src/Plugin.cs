@@ -3,12 +3,9 @@
  * Harmony patches and starts the config watcher. Start runs compatibility detection and registers
  * the dump command. OnDestroy removes the patches.
  */
-using System;
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using UnityEngine;
 
 namespace PritaNex
 {

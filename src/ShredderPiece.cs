@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
-using HarmonyLib;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace PritaNex

@@ -16,14 +16,6 @@ namespace Jotunn
     }
 }
 
-namespace Jotunn.Utils
-{
-    // src/ imports this namespace but calls nothing in it.
-    public static class UtilsNamespace
-    {
-    }
-}
-
 namespace Jotunn.Entities
 {
     public abstract class ConsoleCommand
