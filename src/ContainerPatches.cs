@@ -31,8 +31,7 @@ namespace PritaNex
             // neither, but the original is still skipped below.
             if (character is Player p && p == Player.m_localPlayer)
             {
-                long uid = p.GetPlayerID();
-                if (!Access.ContainerCheckAccess(__instance, uid))
+                if (!Access.ContainerCheckAccess(__instance, p.GetPlayerID()))
                 {
                     p.Message(MessageHud.MessageType.Center, "$msg_cantopen");
                 }

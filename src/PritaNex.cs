@@ -375,7 +375,7 @@ namespace PritaNex
     // Spins the shredder shafts and animates each shredded item dropping into the machine
     public class ShredderVisual : MonoBehaviour
     {
-        // Child names inside the upgradeable_pritanex prefab
+        // Child names inside the piece_pritanex prefab
         internal const string ShaftAName = "lynx_shaft_a";
         internal const string ShaftBName = "lynx_shaft_b";
         internal const string ThroatName = "lynx_throat";

@@ -309,7 +309,6 @@ namespace PritaNex
             Material dark = Meshes.MakeMaterial("pritanex_dark", Meshes.IronTexture(0.10f, "pritanex_dark"),
                                                 metallic: 0.3f, smoothness: 0.2f, proto: baseMat);
 
-            float bodyTop = body.max.y;
             // Example: a body extent of 0.8 m by 0.45 m gives hx 0.776 and hz 0.4365, and openings
             // ox 0.904 and oz 0.617, so the hopper flares wider than the body.
             float hx = body.extents.x * 0.97f, hz = body.extents.z * 0.97f; // rim sits inside the body
@@ -322,7 +321,7 @@ namespace PritaNex
             machine.transform.SetParent(go.transform, false);
             // Sits 5 mm below the body top so the machine overlaps the body instead of floating
             // above it.
-            machine.transform.localPosition = new Vector3(body.center.x, bodyTop - 0.005f, body.center.z);
+            machine.transform.localPosition = new Vector3(body.center.x, body.max.y - 0.005f, body.center.z);
 
             Part(machine.transform, "lynx_hopper", Meshes.Hopper(hx, hz, ox, oz, rimH, t), wood, Vector3.zero);
             Part(machine.transform, "lynx_rim", Meshes.Rim(ox - t * 0.5f, oz - t * 0.5f, rimH, t * 1.4f), iron, Vector3.zero);
